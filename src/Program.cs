@@ -415,8 +415,9 @@ namespace Exch2013
                 // leaves it empty and truncates any marker left by an earlier run. It lives inside
                 // the log directory, so if the script never got far enough to create that
                 // directory, this call throws DirectoryNotFoundException and nothing else catches
-                // it.
-                System.IO.FileStream file = System.IO.File.Create(curta);
+                // it. The path is written with '\' as on Windows; other systems get their own
+                // separator here, so the marker is not one file named with backslashes.
+                System.IO.FileStream file = System.IO.File.Create(curta.Replace('\\', Path.DirectorySeparatorChar));
             }
 
 
