@@ -116,5 +116,102 @@ namespace Exch2013.Tests
             Assert.True(Directory.Exists(LogDir));
             Assert.Empty(Directory.GetFiles(LogDir, "*.txt"));
         }
+
+        [Fact]
+        public void PassWritesOneFileForEachRecentEventOfThisComputersMailboxes()
+        {
+            DateTime earlier = hourAgo.AddMinutes(-5);
+            Assert.Equal(0, Run(Stubs,
+                Mailbox("Ann Lee", "EX1", Guid1, Entry("FolderBind", hourAgo), Entry("SendAs", hourAgo.AddHours(-6).AddMinutes(-1))),
+                Mailbox("Cy Oh", "ex1", Guid2, Entry("Update", earlier)),
+                Mailbox("Dee Fox", "EX2", Guid3, Entry("FolderBind", earlier))));
+
+            Assert.Equal(Names(new[] { "Col.dat", EventFileName(hourAgo, Guid1), EventFileName(earlier, Guid2) }), Names(Directory.GetFiles(LogDir)));
+            Assert.Equal(Message("FolderBind", "\r\nFolder Name : \\Inbox", hourAgo), ReadEvent(EventFileName(hourAgo, Guid1)));
+            Assert.Equal(Message("Update", "\r\nSubject : Budget\r\nIn Folder : \\Inbox", earlier, "ex1"), ReadEvent(EventFileName(earlier, Guid2)));
+            // No Error.txt, no side files (there is no folder a), and no marker named with backslashes.
+            Assert.Equal(new[] { "Windows", "data.json" }, Names(Directory.GetFileSystemEntries(dir)));
+        }
+
+        [Fact]
+        public void EachOperationWritesItsMessageAndOthersWriteNone()
+        {
+            // ItemSubject, SourceItemSubjectsList and SourceFolderPathNamesList (null: not set), and
+            // the lines between "Action : ..." and "Logon Type"; null: no file.
+            var cases = new (string Operation, string Subject, string Subjects, string Folders, string Lines)[]
+            {
+                ("Copy", "Budget", null, "\\Old", "\r\nFrom Folder : \\Inbox\r\nSubject(s) Copied : Budget\r\nFolder(s) Copied : \\Old\r\nIn Folder : \\Archive"),
+                ("Copy", null, null, "\\Old", "\r\nFrom Folder : \\Inbox\r\nFolder(s) Copied : \\Old\r\nIn Folder : \\Archive"),
+                ("Copy", "", "A; B", "", "\r\nFrom Folder : \\Inbox\r\nSubject(s) Copied : A; B\r\nIn Folder : \\Archive"),
+                ("Create", "", "A; B", null, "\r\nSubject : A; B\r\nIn Folder : \\Inbox"),
+                ("FolderBind", null, null, null, "\r\nFolder Name : \\Inbox"),
+                ("HardDelete", null, null, "\\Old", "\r\nFolder(s) Deleted : \\Old\r\nFrom Folder : \\Inbox"),
+                ("HardDelete", "Budget", null, "\\Old", "\r\nSubject(s) Deleted : Budget\r\nFolder(s) Deleted : \\Old\r\nFrom Folder : \\Inbox"),
+                ("HardDelete", null, "A; B", "", "\r\nSubject(s) Deleted: A; B"),
+                ("MessageBind", "Budget", null, null, "\r\nSubject : Budget\r\nIn Folder : \\Inbox"),
+                ("SoftDelete", null, null, "\\Old", "\r\nFrom Folder : \\Inbox\r\nFolder(s) Deleted : \\Old"),
+                ("SoftDelete", "Budget", null, "\\Old", "\r\nFrom Folder : \\Inbox\r\nSubject(s) Deleted : Budget\r\nFolder(s) Deleted : \\Old"),
+                ("SoftDelete", "", "A; B", "", "\r\nSubject(s) Deleted : A; B\r\nFrom Folder : \\Inbox"),
+                ("Move", null, null, "\\Old", "\r\nFrom Folder : \\Inbox\r\nFolder(s) Moved : \\Old\r\nTo folder : \\Archive"),
+                ("Move", "Budget", null, "\\Old", "\r\nFrom Folder : \\Inbox\r\nSubject(s) Moved : Budget\r\nFolder(s) Moved : \\Old\r\nTo folder : \\Archive"),
+                ("Move", "", "A; B", "", "\r\nSubject(s) Moved : A; B\r\nFrom Folder : \\Inbox\r\nTo folder : \\Archive"),
+                ("MoveToDeletedItems", null, null, "\\Old", "\r\nFrom Folder : \\Inbox\r\nFolder(s) Moved : \\Old"),
+                ("MoveToDeletedItems", "Budget", null, "\\Old", "\r\nFrom Folder : \\Inbox\r\nSubject(s) Moved : Budget\r\nFolder(s) Deleted : \\Old"),
+                ("MoveToDeletedItems", null, "A; B", "", "\r\nSubject(s) Moved : A; B\r\nFrom Folder : \\Inbox"),
+                ("SendAs", "Budget", null, null, "\r\nSubject of e-mail : Budget"),
+                ("SendOnBehalf", null, "A; B", null, "\r\nSubject of e-mail : A; B"),
+                ("Update", null, "A; B", null, "\r\nSubject : A; B\r\nIn Folder : \\Inbox"),
+                ("MailboxLogin", "Budget", null, null, null),
+            };
+            var entries = cases.Select((c, i) =>
+            {
+                Dictionary<string, object> entry = Entry(c.Operation, hourAgo.AddSeconds(-i));
+                entry["ItemSubject"] = c.Subject;
+                entry["SourceItemSubjectsList"] = c.Subjects;
+                entry["SourceFolderPathNamesList"] = c.Folders;
+                return entry;
+            });
+
+            Assert.Equal(0, Run(Stubs, Mailbox("Ann Lee", "EX1", Guid1, entries.ToArray())));
+
+            Assert.Equal(cases.Length - 1, Directory.GetFiles(LogDir, "*.txt").Length);
+            for (int i = 0; i < cases.Length - 1; i++)
+            {
+                DateTime at = hourAgo.AddSeconds(-i);
+                Assert.Equal(Message(cases[i].Operation, cases[i].Lines, at), ReadEvent(EventFileName(at, Guid1)));
+            }
+        }
+
+        [Fact]
+        public void SecondEventWithTheSameTimeGetsANewGuidInItsName()
+        {
+            Assert.Equal(0, Run(Stubs, Mailbox("Ann Lee", "EX1", Guid1, Entry("SendAs", hourAgo), Entry("SendOnBehalf", hourAgo))));
+
+            string second = Assert.Single(Names(Directory.GetFiles(LogDir, "*.txt")), n => n != EventFileName(hourAgo, Guid1));
+            Assert.Matches("^" + hourAgo.ToFileTime() + @"_\(_LEP_SEP_\)_[0-9a-f]{8}(-[0-9a-f]{4}){3}-[0-9a-f]{12}\.txt$", second);
+            Assert.DoesNotContain(Guid1, second);
+            Assert.Contains("\r\nAction : SendOnBehalf\r\n", ReadEvent(second));
+            Assert.Contains("\r\nAction : SendAs\r\n", ReadEvent(EventFileName(hourAgo, Guid1)));
+        }
+
+        [Fact]
+        public void IPv6AddressThatDoesNotResolveIsKeptAsGiven()
+        {
+            Assert.Equal(0, Run(Stubs, Mailbox("Ann Lee", "EX1", Guid1, Entry("FolderBind", hourAgo, ip: "2001:db8::1"))));
+
+            Assert.Equal(Message("FolderBind", "\r\nFolder Name : \\Inbox", hourAgo, ip: "2001:db8::1"), ReadEvent(EventFileName(hourAgo, Guid1)));
+        }
+
+        [Fact]
+        public void UnreadableDataWritesErrorTxtAndTheMarker()
+        {
+            Assert.Equal(0, Run(Stubs));
+
+            string error = File.ReadAllText(Path.Combine(dir, "Error.txt"));
+            Assert.StartsWith("System.Management.Automation.RuntimeException", error);
+            Assert.Contains(Path.Combine(dir, "data.json"), error);
+            Assert.Equal(new[] { "Col.dat" }, Names(Directory.GetFiles(LogDir)));
+            Assert.Equal(new[] { "Error.txt", "Windows" }, Names(Directory.GetFileSystemEntries(dir)));
+        }
     }
 }
