@@ -213,5 +213,24 @@ namespace Exch2013.Tests
             Assert.Equal(new[] { "Col.dat" }, Names(Directory.GetFiles(LogDir)));
             Assert.Equal(new[] { "Error.txt", "Windows" }, Names(Directory.GetFileSystemEntries(dir)));
         }
+
+        [Fact]
+        public void SideFilesAreWrittenWhenFolderABesideWindirExists()
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "a"));
+            DateTime earlier = hourAgo.AddMinutes(-5);
+            Assert.Equal(0, Run(Stubs,
+                Mailbox("Ann Lee", "EX1", Guid1, Entry("SendAs", hourAgo), Entry("Update", earlier)),
+                Mailbox("Cy/Oh", "EX1", Guid2, Entry("FolderBind", hourAgo, user: "Eve"))));
+
+            string a = Path.Combine(dir, "a");
+            Assert.Equal(new[] { "Ann Lee.dat", "Ann Lee.txt", "Bob Ray.opr", "Cy_Oh.dat", "Cy_Oh.txt", "Eve.opr" }, Names(Directory.GetFiles(a)));
+            Assert.Matches(@"Name\s+: Ann Lee\n(.*\n)*ExchangeGuid\s+: " + Guid1, File.ReadAllText(Path.Combine(a, "Ann Lee.txt")));
+            Assert.Equal("Result Found : 2" + Environment.NewLine, File.ReadAllText(Path.Combine(a, "Ann Lee.dat")));
+            Assert.Equal("Result Found : 1" + Environment.NewLine, File.ReadAllText(Path.Combine(a, "Cy_Oh.dat")));
+            // The last event of each acting user, its operation followed by the mailbox's result count.
+            Assert.Equal("Event Time : " + earlier.ToString("yyyy-MM-dd HH:mm:ss") + "\r\nOperation : Update2" + Environment.NewLine, File.ReadAllText(Path.Combine(a, "Bob Ray.opr")));
+            Assert.Equal("Event Time : " + hourAgo.ToString("yyyy-MM-dd HH:mm:ss") + "\r\nOperation : FolderBind1" + Environment.NewLine, File.ReadAllText(Path.Combine(a, "Eve.opr")));
+        }
     }
 }

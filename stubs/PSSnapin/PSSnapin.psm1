@@ -17,3 +17,10 @@ function Get-PSSnapin
 {
     $script:Snapins
 }
+
+# On Windows, C: is the drive that holds %windir% (C:\Windows), so C:\a is the folder a beside
+# windir's folder.
+if ($env:windir)
+{
+    New-PSDrive -Name C -PSProvider FileSystem -Root (Split-Path $env:windir) -Scope Global | Out-Null
+}
