@@ -24,7 +24,9 @@ namespace Exch2013.Tests
         readonly string dir = Directory.CreateTempSubdirectory("exch2013-").FullName;
         readonly DateTime hourAgo = new DateTime(DateTime.Now.AddHours(-1).Ticks / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond);
 
-        string LogDir => Path.Combine(dir, "Windows", "LA_Exch_NON_OWN_AG", "NonownerLogs");
+        string Windir => Path.Combine(dir, "Windows");
+
+        string LogDir => Path.Combine(Windir, "LA_Exch_NON_OWN_AG", "NonownerLogs");
 
         static string Stubs => Setting("Stubs");
 
@@ -44,7 +46,7 @@ namespace Exch2013.Tests
         /// </summary>
         int Run(string modulePath, params object[] mailboxes)
         {
-            Directory.CreateDirectory(Path.Combine(dir, "Windows"));
+            Directory.CreateDirectory(Windir);
             string data = Path.Combine(dir, "data.json");
             if (mailboxes.Length > 0)
             {
@@ -52,7 +54,7 @@ namespace Exch2013.Tests
             }
             ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = dir };
             start.ArgumentList.Add(Setting("Program"));
-            start.Environment["windir"] = Path.Combine(dir, "Windows");
+            start.Environment["windir"] = Windir;
             start.Environment["COMPUTERNAME"] = "EX1";
             start.Environment["PSModulePath"] = modulePath;
             start.Environment["EXCHANGE_DATA"] = data;
