@@ -143,9 +143,9 @@ namespace Exch2013
                                     }
 			
 			
-                                    $ipT = $Result.ClientIPAddress.ToString()  
+                                    $ipT = [string]$Result.ClientIPAddress  
                    
-                                    if (($la = $ipT -as [ipaddress]).AddressFamily.ToString() -eq ""InterNetworkV6"")
+                                    if ([string]($la = $ipT -as [ipaddress]).AddressFamily -eq ""InterNetworkV6"")
                                     {
                                         try
                                         {

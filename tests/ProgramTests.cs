@@ -196,11 +196,14 @@ namespace Exch2013.Tests
         }
 
         [Fact]
-        public void IPv6AddressThatDoesNotResolveIsKeptAsGiven()
+        public void ClientAddressIsKeptAsGivenWhenItDoesNotResolveOrIsMissing()
         {
-            Assert.Equal(0, Run(Stubs, Mailbox("Ann Lee", "EX1", Guid1, Entry("FolderBind", hourAgo, ip: "2001:db8::1"))));
+            DateTime earlier = hourAgo.AddMinutes(-5);
+            Assert.Equal(0, Run(Stubs, Mailbox("Ann Lee", "EX1", Guid1, Entry("FolderBind", hourAgo, ip: "2001:db8::1"), Entry("FolderBind", earlier, ip: null))));
 
             Assert.Equal(Message("FolderBind", "\r\nFolder Name : \\Inbox", hourAgo, ip: "2001:db8::1"), ReadEvent(EventFileName(hourAgo, Guid1)));
+            // An event with no address does not take the previous event's.
+            Assert.Equal(Message("FolderBind", "\r\nFolder Name : \\Inbox", earlier, ip: ""), ReadEvent(EventFileName(earlier, Guid1)));
         }
 
         [Fact]
