@@ -312,7 +312,7 @@ namespace Exch2013
                                         {
                                             $subject = $Result.SourceItemSubjectsList
                                         }
-                                        $Message = ""Action Performed by : "" + $Result.LogonUserDisplayName + ""`r`nAction Performed on : "" + $Result.MailboxResolvedOwnerName + ""`r`nAction : SendAs"" + ""`r`nSubject of e-mail : "" + $Result.ItemSubject + ""`r`nLogon Type : "" + $Result.LogonType + ""`r`nTool used : "" + $Result.ClientProcessName + ""`r`nClient Tool Information : "" + $Result.ClientInfoString + ""`r`nVersion : "" + $Result.ClientVersion + ""`r`nExternal Access : "" + $Result.ExternalAccess + ""`r`nExchange Server Name : "" + $FQDN +  ""`r`nClient IP Address : "" + $ipT + ""`r`nTime of action : "" + $LastAccessed
+                                        $Message = ""Action Performed by : "" + $Result.LogonUserDisplayName + ""`r`nAction Performed on : "" + $Result.MailboxResolvedOwnerName + ""`r`nAction : SendAs"" + ""`r`nSubject of e-mail : "" + $subject + ""`r`nLogon Type : "" + $Result.LogonType + ""`r`nTool used : "" + $Result.ClientProcessName + ""`r`nClient Tool Information : "" + $Result.ClientInfoString + ""`r`nVersion : "" + $Result.ClientVersion + ""`r`nExternal Access : "" + $Result.ExternalAccess + ""`r`nExchange Server Name : "" + $FQDN +  ""`r`nClient IP Address : "" + $ipT + ""`r`nTime of action : "" + $LastAccessed
                         
                                         $Message | out-file $LogPathName\$AuditLogFileName.txt -encoding unicode
 			                        }
