@@ -137,7 +137,7 @@ namespace Exch2013
                                     if($FolExist)
                                     {
                                         $Msg = ""Event Time : "" + $LastAccessed + ""`r`nOperation : "" + $Result.Operation
-                                        $Msg =  $Msg + $SearchResults.Count.ToString()
+                                        $Msg =  $Msg + ""`r`nResult Found : "" + $SearchResults.Count.ToString()
                                         $usr = [string]::Join('_', ([string]$Result.LogonUserDisplayName).Split([System.IO.Path]::GetInvalidFileNameChars()))
                                         $Msg | out-file -LiteralPath c:\a\$usr.opr
                                     }

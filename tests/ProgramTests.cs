@@ -232,9 +232,9 @@ namespace Exch2013.Tests
             Assert.Matches(@"Name\s+: Ann Lee\n(.*\n)*ExchangeGuid\s+: " + Guid1, File.ReadAllText(Path.Combine(a, "Ann Lee.txt")));
             Assert.Equal("Result Found : 2" + Environment.NewLine, File.ReadAllText(Path.Combine(a, "Ann Lee.dat")));
             Assert.Equal("Result Found : 1" + Environment.NewLine, File.ReadAllText(Path.Combine(a, "Cy_Oh.dat")));
-            // The last event of each acting user, its operation followed by the mailbox's result count.
-            Assert.Equal("Event Time : " + earlier.ToString("yyyy-MM-dd HH:mm:ss") + "\r\nOperation : Update2" + Environment.NewLine, File.ReadAllText(Path.Combine(a, "Bob Ray.opr")));
-            Assert.Equal("Event Time : " + hourAgo.ToString("yyyy-MM-dd HH:mm:ss") + "\r\nOperation : FolderBind1" + Environment.NewLine, File.ReadAllText(Path.Combine(a, "Eve.opr")));
+            // The last event of each acting user, with the mailbox's result count.
+            Assert.Equal("Event Time : " + earlier.ToString("yyyy-MM-dd HH:mm:ss") + "\r\nOperation : Update\r\nResult Found : 2" + Environment.NewLine, File.ReadAllText(Path.Combine(a, "Bob Ray.opr")));
+            Assert.Equal("Event Time : " + hourAgo.ToString("yyyy-MM-dd HH:mm:ss") + "\r\nOperation : FolderBind\r\nResult Found : 1" + Environment.NewLine, File.ReadAllText(Path.Combine(a, "Eve.opr")));
         }
     }
 }
