@@ -356,15 +356,15 @@ namespace Exch2013
                 // process normally needs administrative rights to write them. If windir is unset,
                 // GetEnvironmentVariable returns null and the concatenation yields a path rooted
                 // at the current drive, such as "\LA_Exch_NON_OWN_AG\NonownerLogs".
-                string cur = Environment.GetEnvironmentVariable("windir");
-                string lid = cur;
+                string logPathName = Environment.GetEnvironmentVariable("windir");
+                string lid = logPathName;
                 // This directory is passed to the script as LogPathName. The script creates it if
                 // it is missing, before doing any mailbox work.
-                cur += "\\LA_Exch_NON_OWN_AG\\NonownerLogs";
+                logPathName += "\\LA_Exch_NON_OWN_AG\\NonownerLogs";
                 lid += "\\LP_LA\\Crd.dat";
-                string curta = cur;
+                string markerPath = logPathName;
                 // Completion marker path: Col.dat inside the log directory itself, not beside it.
-                curta += "\\Col.dat";
+                markerPath += "\\Col.dat";
                 try
                 {
                     // PowerShell.Create starts a plain runspace, so the script loads the Exchange
@@ -386,7 +386,7 @@ namespace Exch2013
                     // overlaps the first also writes the same event again under a new name instead
                     // of overwriting it. The script checks for the directory again before writing
                     // each mailbox's events, so it is recreated if it disappears mid-run.
-                    Shell.AddParameter("LogPathName", cur);
+                    Shell.AddParameter("LogPathName", logPathName);
                     // ColType is declared Mandatory in the script's PARAM block. It must be
                     // supplied here even though the script body never reads it, because a missing
                     // mandatory parameter makes the non-interactive host fail instead of
@@ -417,7 +417,7 @@ namespace Exch2013
                 // directory, this call throws DirectoryNotFoundException and nothing else catches
                 // it. The path is written with '\' as on Windows; other systems get their own
                 // separator here, so the marker is not one file named with backslashes.
-                System.IO.FileStream file = System.IO.File.Create(curta.Replace('\\', Path.DirectorySeparatorChar));
+                System.IO.FileStream file = System.IO.File.Create(markerPath.Replace('\\', Path.DirectorySeparatorChar));
             }
 
 
