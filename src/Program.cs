@@ -417,7 +417,7 @@ namespace Exch2013
                 // directory, this call throws DirectoryNotFoundException and nothing else catches
                 // it. The path is written with '\' as on Windows; other systems get their own
                 // separator here, so the marker is not one file named with backslashes.
-                System.IO.FileStream file = System.IO.File.Create(markerPath.Replace('\\', Path.DirectorySeparatorChar));
+                File.Create(markerPath.Replace('\\', Path.DirectorySeparatorChar));
             }
 
 
