@@ -119,18 +119,16 @@ namespace Exch2013
 		                        {
                                     $FQDN = $Mailbox.ServerName
                                     $MailboxGuid = $Mailbox.ExchangeGuid
-                                    $newid = [guid]::NewGuid()
-                                    $op = $newid.ToString() 
+                                    $newid = [guid]::NewGuid().ToString()
 			                        $AuditLogFileName = $Result.LastAccessed.ToFileTime().ToString()
-                                    $a = $Result.LastAccessed.ToString('yyyy-MM-dd HH:mm:ss')                
-                                    $LastAccessed = $a.ToString()
+                                    $LastAccessed = $Result.LastAccessed.ToString('yyyy-MM-dd HH:mm:ss')
                                     $orgPath = $AuditLogFileName
                                     $AuditLogFileName = $AuditLogFileName + ""(_LEP_SEP_)"" +  $MailboxGuid.ToString()    
                                     $CheckFile = ""$LogPathName\$AuditLogFileName.txt""     
                                     $FileExists = (Test-Path $CheckFile)
                                     if($FileExists -eq $True)
                                     {
-                                        $AuditLogFileName = $orgPath + ""_(_LEP_SEP_)_"" +  $op  
+                                        $AuditLogFileName = $orgPath + ""_(_LEP_SEP_)_"" +  $newid  
                                         $CheckFile = ""$LogPathName\$AuditLogFileName.txt""  
                                     }
 
@@ -145,7 +143,7 @@ namespace Exch2013
 			
                                     $ipT = [string]$Result.ClientIPAddress  
                    
-                                    if ([string]($la = $ipT -as [ipaddress]).AddressFamily -eq ""InterNetworkV6"")
+                                    if ([string]($ipT -as [ipaddress]).AddressFamily -eq ""InterNetworkV6"")
                                     {
                                         try
                                         {
