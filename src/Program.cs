@@ -76,8 +76,8 @@ namespace Exch2013
                            {    
                                 $User = $Mailbox.Name
 	                            $SearchDate =  (Get-Date).AddHours(-6)
-                                $ss = $SearchDate.ToString('yyyy-MM-dd HH:mm:ss')
-                                $SearchDate =  Get-Date ""$ss""
+                                $SearchDateText = $SearchDate.ToString('yyyy-MM-dd HH:mm:ss')
+                                $SearchDate =  Get-Date ""$SearchDateText""
                                 if($FolExist -eq $True)
                                 {
                                     $usr = [string]::Join('_', ([string]$Mailbox.Name).Split([System.IO.Path]::GetInvalidFileNameChars()))
